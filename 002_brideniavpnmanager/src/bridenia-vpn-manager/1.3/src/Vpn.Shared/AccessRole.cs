@@ -1,0 +1,2 @@
+namespace Bridenia.Vpn;
+public enum AccessRole { Viewer = 0, User = 1, Admin = 2 }
