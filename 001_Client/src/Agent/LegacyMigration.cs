@@ -88,7 +88,7 @@ namespace Bridenia.Vpn; internal static class LegacyMigration
     }
     static void Copy(string source,string destination)
     {
-        Native.RejectReparsePath(source);Native.ProtectDirectory(destination);
+        Native.RejectReparsePath(source);Native.ProtectDirectory(destination,false);
         foreach(var file in Directory.GetFiles(source)){Native.RejectReparsePath(file);File.Copy(file,Combine(destination,GetFileName(file)));}
         foreach(var directory in Directory.GetDirectories(source)) Copy(directory,Combine(destination,GetFileName(directory)));
     }

@@ -59,7 +59,7 @@ internal sealed partial class Guardian : IDisposable
         Save();
     }
 
-    private static byte[] Resource(string name)
+    internal static byte[] Resource(string name)
     {
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Bridenia.Vpn.Payload." + name)
             ?? throw new InvalidDataException("Missing embedded payload: " + name);
@@ -133,7 +133,7 @@ internal sealed partial class Guardian : IDisposable
         if (!domain.Running) main = main with { State = state.Automatic || manualDomainRequested ? "Waiting" : "Paused by VPN administrator", Detail = domainDetail };
         var profiles = state.Profiles.Where(p => p.OwnerSid == sid).Select(p => tunnels.TryGetValue(p.Id, out var t) ? t.View() : new ConnectionView(p.Id, p.Name, "Disconnected", "", false, null)).ToList();
         var effective = portal?.Effective ?? settings;
-        return new(role.ToString(), effective.Endpoint + ":" + effective.Port, joined, state.Automatic, certificate, main, profiles, role == AccessRole.Administrator ? recent.TakeLast(30).ToArray() : [], effective.ProductName, !settings.RequireDomain, portal != null, portal?.Bound ?? false, portal?.UninstallPasswordRequired ?? true);
+        return new(role.ToString(), effective.Endpoint + ":" + effective.Port, joined, state.Automatic, certificate, main, profiles, role == AccessRole.Admin ? recent.TakeLast(30).ToArray() : [], effective.ProductName, !settings.RequireDomain, portal != null, portal?.Bound ?? false, portal?.UninstallPasswordRequired ?? true);
     }
 
     private void Tick()

@@ -33,7 +33,7 @@ public sealed class PasswordAccess
 		if (now < nextAttempt) throw new UnauthorizedAccessException("Wait before another password attempt.");
 		nextAttempt = now.AddSeconds(5);
 		if (!AdminPassword.Verify(password, administrator ? settings.AdminPasswordSalt : settings.UserPasswordSalt, administrator ? settings.AdminPasswordHash : settings.UserPasswordHash)) throw new UnauthorizedAccessException("Incorrect access password.");
-		AccessRole role = administrator ? AccessRole.Configurator : AccessRole.Viewer;
+		AccessRole role = administrator ? AccessRole.Admin : AccessRole.User;
 		sessions[sid] = (role, now.AddMinutes(15));
 		return role;
 	}

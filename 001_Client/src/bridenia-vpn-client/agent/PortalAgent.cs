@@ -113,10 +113,7 @@ internal sealed partial class PortalAgent
         try
         {
             Native.RejectReparsePath(policyPath);
-            var value = Wire.Decode<Policy>(Encoding.UTF8.GetString(Native.Unseal(File.ReadAllBytes(policyPath))));
-            if (value.Status is not ("Approved" or "Pending" or "Revoked" or "Denied") || value.ProductName is null || value.Endpoint is null || value.ServerName is null || value.AdminSalt is null || value.AdminHash is null || value.Certificate is null || value.AllowedDomain is null) throw new InvalidDataException("Incomplete VPN policy.");
-            ProfilePolicy.ValidateEndpoint(value.Endpoint, value.Port); ProfilePolicy.ValidateEndpoint(value.ServerName, value.Port);
-            return value;
+            return Validated(Wire.Decode<Policy>(Encoding.UTF8.GetString(Native.Unseal(File.ReadAllBytes(policyPath)))));
         }
         catch (FileNotFoundException) { return null; }
         catch (Exception ex) when (ProtectedFileError(ex)) { Detail = "Cached VPN policy is unreadable. Waiting for verified policy from the enrollment server."; log(Detail); return null; }
