@@ -11,12 +11,9 @@
 // running server at once; DIR/ca.pfx is the test CA, made at first use. DIR: --data, else $BRIDENIA_PORTAL_DATA, else
 // ./portal-data. For the client's settings.json: PortalUrl http://127.0.0.1:5080 and the `ca` output as PublicRootsPem
 // and RootSha256Pins.
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Bridenia.Vpn;
 
 var rest = args.ToList();
@@ -316,13 +313,14 @@ sealed class State
     /// <summary>Tombstones of deleted records: their ids answer 410 Gone.</summary>
     public HashSet<Guid> Deleted { get; set; } = [];
 
-    public string? Invalid() =>
-        !Host(Endpoint) || !Host(ServerName) ? "Endpoint and ServerName must be a DNS name or IPv4 address, without scheme, port or path."
-        : Port is < 1 or > 65535 ? "Port must be between 1 and 65535."
-        : string.IsNullOrWhiteSpace(ProductName) ? "ProductName must not be empty."
-        : DomainOnly && string.IsNullOrWhiteSpace(AllowedDomain) ? "Set allowedDomain before domainOnly." : null;
-    static bool Host(string? name) => name is not null && Regex.IsMatch(name, "^[A-Za-z0-9][A-Za-z0-9.-]{0,252}$")
-        && (IPAddress.TryParse(name, out var ip) ? ip.AddressFamily == AddressFamily.InterNetwork : Uri.CheckHostName(name) == UriHostNameType.Dns);
+    public string? Invalid()
+    {
+        // The same endpoint rules the client applies to the policy it receives.
+        try { ProfilePolicy.ValidateEndpoint(Endpoint ?? "", Port); ProfilePolicy.ValidateEndpoint(ServerName ?? "", Port); }
+        catch (InvalidDataException e) { return "endpoint, serverName or port: " + e.Message; }
+        return string.IsNullOrWhiteSpace(ProductName) ? "ProductName must not be empty."
+            : DomainOnly && string.IsNullOrWhiteSpace(AllowedDomain) ? "Set allowedDomain before domainOnly." : null;
+    }
 }
 
 sealed class DeviceRecord

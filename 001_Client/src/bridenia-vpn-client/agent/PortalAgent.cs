@@ -195,9 +195,7 @@ internal sealed partial class PortalAgent
     private async Task<ChallengeReply> Challenge(HttpClient http, string action)
     {
         using var response = await http.PostAsJsonAsync("api/device/" + identity.Id + (action == "register" ? "/registration-challenge" : "/challenge"), new { action });
-        if (response.StatusCode == System.Net.HttpStatusCode.Gone) throw new RecordRemovedException();
-        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) throw new DeviceProofException("Device authentication was rejected. Ask the administrator to check its enrollment or delete its revoked record for a new approval.");
-        response.EnsureSuccessStatusCode();
+        Refused(response, "Device authentication was rejected. Ask the administrator to check its enrollment or delete its revoked record for a new approval.");
         return await response.Content.ReadFromJsonAsync<ChallengeReply>() ?? throw new IOException("Invalid device challenge.");
     }
     private async Task Bind(HttpClient http)
