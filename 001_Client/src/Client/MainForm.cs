@@ -160,7 +160,9 @@ internal sealed class MainForm : Form
         eventsTitle.Visible = events.Visible = admin;
 
         adminButtons.Visible = s is not null;
-        automatic.Enabled = mainToggle.Enabled = adopt.Enabled = admin;
+        automatic.Enabled = adopt.Enabled = admin;
+        // Tick keeps the main VPN up in automatic mode: the toggle acts only while it is paused.
+        mainToggle.Enabled = admin && s?.Automatic == false;
         automatic.Text = s?.Automatic == false ? "Resume automatic mode" : "Pause automatic mode";
         mainToggle.Text = main?.Running == true ? "Disconnect main VPN" : "Connect main VPN";
         import.Enabled = Roles.CanUseProfiles(role);

@@ -87,20 +87,30 @@ internal static class PackageDiagnostics
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var server = Task.Run(async () =>
         {
+            // One instance that disconnects each client, as the service's listeners do: a client that connects while
+            // the last exchange ends waits for it instead of reaching an instance that is going away.
+            await using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             for (var served = 0; served < 2; served++)
             {
-                await using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(timeout.Token);
-                Reply reply;
-                try { var request = Wire.Decode<Request>(await Guardian.ReadBounded(pipe, timeout.Token)); reply = new(true, request.Operation + ":" + request.Content); }
-                catch (InvalidDataException e) { reply = new(false, e.Message); }
-                await Guardian.SendConfirmed(pipe, reply, timeout.Token);
+                try
+                {
+                    Reply reply;
+                    try { var request = Wire.Decode<Request>(await Guardian.ReadBounded(pipe, timeout.Token)); reply = new(true, request.Operation + ":" + request.Content); }
+                    catch (InvalidDataException e) { reply = new(false, e.Message); }
+                    await Guardian.SendConfirmed(pipe, reply, timeout.Token);
+                }
+                catch (IOException) { } // The client has gone (a refused one may still have been writing): its own call tells.
+                pipe.Disconnect();
             }
         });
         var echo = await Task.Run(() => Rpc.Call(new Request("status", Content: "Grüße\n{}"), name));
         if (!echo.Ok || echo.Message != "status:Grüße\n{}") throw new IOException("Pipe framing failed: the request did not arrive intact.");
         Console.WriteLine("PASS: a request and its reply cross the pipe intact and the reply is acknowledged.");
-        var oversized = await Task.Run(() => Rpc.Call(new Request("import", Content: new string('x', 800 * 1024)), name));
+        Reply oversized;
+        // The server stops reading at the limit: a refusal reply and a connection closed before the request was written both mean "refused".
+        try { oversized = await Task.Run(() => Rpc.Call(new Request("import", Content: new string('x', 800 * 1024)), name)); }
+        catch (IOException e) { oversized = new(false, "the server closed the connection: " + e.Message); }
         if (oversized.Ok) throw new IOException("Pipe framing failed: an oversized request was accepted.");
         await server.WaitAsync(timeout.Token);
         Console.WriteLine("PASS: an oversized request is refused: " + oversized.Message);

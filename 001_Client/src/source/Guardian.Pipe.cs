@@ -34,7 +34,11 @@ internal sealed partial class Guardian
             }
             catch (Exception) when (token.IsCancellationRequested) { return; }
             catch (Exception e) when (e is IOException or OperationCanceledException) { }
-            finally { if (!token.IsCancellationRequested && pipe.IsConnected) pipe.Disconnect(); }
+            finally
+            {
+                // A client that left first leaves the pipe Broken, not connected: disconnect it too, or every later wait fails at once.
+                if (!token.IsCancellationRequested) try { pipe.Disconnect(); } catch (InvalidOperationException) { /* nothing to disconnect */ }
+            }
         }
     }
 
@@ -49,6 +53,9 @@ internal sealed partial class Guardian
                 return new(true, unlocked + " access unlocked for 15 minutes.");
             case "logout":
                 passwordAccess.Logout(sid);
+                // Logging out ends the session as expiry does in Tick: the caller's own tunnels stop.
+                foreach (var owned in state.Profiles.Where(p => !settings.RequireDomain && portal == null && p.OwnerSid == sid))
+                    if (tunnels.TryGetValue(owned.Id, out var tunnel)) tunnel.Stop();
                 return new(true, "Password access ended.");
             case "import":
             {
@@ -65,7 +72,7 @@ internal sealed partial class Guardian
                 var profile = Owned(request.Id ?? "", sid);
                 if (request.Operation == "connect")
                 {
-                    if (!tunnels.TryGetValue(profile.Id, out var tunnel)) tunnels[profile.Id] = tunnel = new(profile.Id, profile.Name, Log, ProfilePolicy.IsTap(profile.Content));
+                    if (!tunnels.TryGetValue(profile.Id, out var tunnel)) tunnels[profile.Id] = tunnel = new(profile.Id, profile.Name, Log, tapDriver: true); // Tick configures additional profiles for tap-windows6.
                     tunnel.Desired = true;
                     return new(true, "Connecting " + profile.Name + ".");
                 }
