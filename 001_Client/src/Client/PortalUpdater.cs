@@ -34,9 +34,9 @@ internal sealed class PortalUpdater
             foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", script, "-Portal", settings.PortalUrl,
                 "-ExpectedPublisher", settings.SigningThumbprint, "-CheckForUpdates" }) startInfo.ArgumentList.Add(argument);
             using var process = Process.Start(startInfo) ?? throw new IOException("Cannot launch the updater.");
-            log("Automatic update check launched; results are in the deployment repair cache. Saved VPN pause is preserved.");
+            log("Automatic update check launched; results are in its protected Updater folder. Saved VPN pause is preserved.");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or InvalidDataException)
         {
             log("Automatic update check could not start: " + ex.Message);
         }

@@ -1,8 +1,8 @@
 # BRIDENIA VPN client updater (Windows PowerShell 5.1). PortalUpdater writes it out; the service runs it as SYSTEM with
 # -Portal <https PortalUrl> -ExpectedPublisher <signing thumbprint> -CheckForUpdates. It installs the portal's client
 # package only if it is newer (with -CheckForUpdates), has the offered SHA-256 and a valid signature by ExpectedPublisher.
-# Its cache files are those LegacyCleanup.CacheInventory knows: BRIDENIA-VPN.msi, BRIDENIA-VPN.download.msi,
-# repair.log, repair.log.previous, msi-install.log, update-check.txt.
+# It keeps its files beside itself, in the folder PortalUpdater protects (Private\Updater), so that no user can prepare or
+# swap them: BRIDENIA-VPN.msi, BRIDENIA-VPN.download.msi, repair.log, repair.log.previous, msi-install.log, update-check.txt.
 param(
     [Parameter(Mandatory)][string]$Portal,
     [Parameter(Mandatory)][string]$ExpectedPublisher,
@@ -10,11 +10,10 @@ param(
 )
 $ErrorActionPreference = 'Stop'
 $ProgressPreference = 'SilentlyContinue'
-$cache = Join-Path $env:ProgramData 'BRIDENIA\RmmRepair'
+$cache = $PSScriptRoot
 $log = Join-Path $cache 'repair.log'
 $download = Join-Path $cache 'BRIDENIA-VPN.download.msi'
 $msi = Join-Path $cache 'BRIDENIA-VPN.msi'
-New-Item -ItemType Directory -Force -Path $cache | Out-Null
 if ((Test-Path -LiteralPath $log) -and (Get-Item -LiteralPath $log).Length -gt 1MB) { Move-Item -LiteralPath $log -Destination "$log.previous" -Force }
 
 function Write-Log([string]$Message) { Add-Content -LiteralPath $log -Encoding UTF8 -Value ('{0:yyyy-MM-dd HH:mm:ss} {1}' -f (Get-Date), $Message) }

@@ -29,6 +29,7 @@ internal sealed partial class PortalAgent
                 Save();
                 Detail = value.Status switch
                 {
+                    "Approved" when value.DomainOnly && !Native.JoinedTo(value.AllowedDomain) => DomainOnlyDetail(value.AllowedDomain),
                     "Approved" => "Approved by the enrollment server.",
                     "Pending" => "Waiting for administrator approval. Approval code: " + identity.Code,
                     "Revoked" => "This PC's VPN access was revoked by the administrator.",
@@ -41,7 +42,9 @@ internal sealed partial class PortalAgent
         {
             lock (gate)
             {
-                // The portal deleted this device's record: enroll again under a new identity.
+                // The portal deleted this device's record: remove the old identity's keys and certificate as uninstall does
+                // (the saved enrollment still holds it), then enroll again under a new identity.
+                Cleanup(Path.GetDirectoryName(path)!);
                 identity.Id = Guid.NewGuid(); identity.KeyAlias = ""; identity.EnrollmentKeyAlias = ""; identity.Token = ""; identity.Code = "";
                 identity.Certificate = ""; identity.AdminSalt = ""; identity.AdminHash = ""; identity.EnrollmentBound = false; identity.Bound = false;
                 policy = null; proofFailed = false;
@@ -67,7 +70,7 @@ internal sealed partial class PortalAgent
         var evidence = DomainEvidence.Create(admission.AllowedDomain);
         if (admission.DomainOnly && !evidence.Joined)
         {
-            Detail = "The enrollment server admits only PCs joined to " + admission.AllowedDomain + ". Join this PC to that domain.";
+            Detail = DomainOnlyDetail(admission.AllowedDomain);
             return false;
         }
         var challenge = await Challenge(http, "register");
@@ -88,6 +91,8 @@ internal sealed partial class PortalAgent
         log("Registered with the enrollment server. Approval code: " + registered.Code);
         return true;
     }
+
+    private static string DomainOnlyDetail(string domain) => "The enrollment server admits only PCs joined to " + domain + ". Join this PC to that domain.";
 
     private static Policy Validated(Policy value)
     {
