@@ -42,6 +42,11 @@ internal sealed partial class Guardian
         }
     }
 
+    private void StopOwnedTunnels(string sid)
+    {
+        foreach (var owned in state.Profiles.Where(p => p.OwnerSid == sid)) if (tunnels.TryGetValue(owned.Id, out var tunnel)) tunnel.Stop();
+    }
+
     private Reply Handle(Request request, AccessRole role, string sid)
     {
         switch (request.Operation)
@@ -54,8 +59,7 @@ internal sealed partial class Guardian
             case "logout":
                 passwordAccess.Logout(sid);
                 // Logging out ends the session as expiry does in Tick: the caller's own tunnels stop.
-                foreach (var owned in state.Profiles.Where(p => !settings.RequireDomain && portal == null && p.OwnerSid == sid))
-                    if (tunnels.TryGetValue(owned.Id, out var tunnel)) tunnel.Stop();
+                if (!settings.RequireDomain && portal == null) StopOwnedTunnels(sid);
                 return new(true, "Password access ended.");
             case "import":
             {

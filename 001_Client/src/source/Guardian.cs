@@ -54,7 +54,7 @@ internal sealed partial class Guardian : IDisposable
         membership = new(settings, (sid, role) =>
         {
             if (Roles.CanUseProfiles(role)) return;
-            lock (gate) foreach (var owned in state.Profiles.Where(p => p.OwnerSid == sid)) if (tunnels.TryGetValue(owned.Id, out var t)) t.Stop();
+            lock (gate) StopOwnedTunnels(sid);
         }, Log);
         Save();
     }
@@ -156,8 +156,7 @@ internal sealed partial class Guardian : IDisposable
         if (!settings.RequireDomain)
         {
             foreach (var expiredSid in passwordAccess.Expire(DateTime.UtcNow))
-                foreach (var owned in state.Profiles.Where(p => portal == null && p.OwnerSid == expiredSid))
-                    if (tunnels.TryGetValue(owned.Id, out var tunnel)) tunnel.Stop();
+                if (portal == null) StopOwnedTunnels(expiredSid);
         }
         if (portal != null)
         {

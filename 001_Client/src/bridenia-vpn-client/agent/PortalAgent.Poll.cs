@@ -29,7 +29,8 @@ internal sealed partial class PortalAgent
                 Save();
                 Detail = value.Status switch
                 {
-                    "Approved" when value.DomainOnly && !Native.JoinedTo(value.AllowedDomain) => DomainOnlyDetail(value.AllowedDomain),
+                    // Approved fails only by the policy's domain rule here: proofFailed was just cleared.
+                    "Approved" when !Approved => DomainOnlyDetail(value.AllowedDomain),
                     "Approved" => "Approved by the enrollment server.",
                     "Pending" => "Waiting for administrator approval. Approval code: " + identity.Code,
                     "Revoked" => "This PC's VPN access was revoked by the administrator.",
