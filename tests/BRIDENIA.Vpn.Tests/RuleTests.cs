@@ -95,7 +95,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void RolesGrantOnlyWhatTheirGroupsAllow()
+    public async Task RolesGrantOnlyWhatTheirGroupsAllow()
     {
         Assert.Equal(AccessRole.Admin, Roles.Evaluate(true, true));
         Assert.Equal(AccessRole.User, Roles.Evaluate(false, true));
@@ -104,6 +104,19 @@ public class RuleTests
         Assert.False(Roles.CanUseProfiles(AccessRole.Viewer) || Roles.CanUseProfiles(AccessRole.Denied) || Roles.CanAdminister(AccessRole.User) || Roles.CanAdminister(AccessRole.Denied));
         Assert.True(RemovalPolicy.RequiresPassword(true, "Approved"));
         Assert.False(RemovalPolicy.RequiresPassword(true, "Revoked") || RemovalPolicy.RequiresPassword(true, "Pending") || RemovalPolicy.RequiresPassword(false, "Approved"));
+
+        // A confirmed administrator whose revalidation cannot reach the directory (no LDAP on localhost) is denied at once,
+        // not kept for up to 15 minutes; the entry is seeded as a successful query would leave it.
+        var revoked = new TaskCompletionSource<AccessRole>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var membership = new MembershipCache(new PackageSettings { Domain = "localhost" }, (_, role) => revoked.TrySetResult(role), _ => { });
+        membership.Get("S-1-5-21-1");
+        var entry = ((System.Collections.IDictionary)typeof(MembershipCache).GetField("users", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(membership)!)["S-1-5-21-1"]!;
+        entry.GetType().GetField("Role")!.SetValue(entry, AccessRole.Admin);
+        entry.GetType().GetField("Confirmed")!.SetValue(entry, DateTime.UtcNow);
+        Assert.Equal(AccessRole.Admin, membership.Get("S-1-5-21-1"));
+        membership.RefreshActive();
+        Assert.Equal(AccessRole.Denied, await revoked.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal(AccessRole.Denied, membership.Get("S-1-5-21-1"));
     }
 
     [Fact]

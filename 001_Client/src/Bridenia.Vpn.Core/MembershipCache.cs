@@ -66,6 +66,7 @@ sealed class MembershipCache
                 {
                     lock (entry)
                     {
+                        entry.Role = AccessRole.Denied;
                         if (entry.Confirmed != default)
                         {
                             entry.NextRefresh = DateTime.UtcNow.AddSeconds(30);

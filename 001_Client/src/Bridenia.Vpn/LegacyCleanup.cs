@@ -101,7 +101,7 @@ internal static class LegacyCleanup
         }
         ValidateIdentity(identity,alias);
         ValidateState(Path.Combine(Wire.DataRoot,"Private","state.bin"));
-        using var service=new ServiceController(OldService);
+        using var service=new ServiceController(Wire.ServiceName);
         if(service.Status!=ServiceControllerStatus.Running)
             throw new IOException("Current guardian must be running before cache cleanup.");
         var files=CacheInventory("",settings);
@@ -221,7 +221,7 @@ internal static class LegacyCleanup
             throw new IOException("Current migrated identity changed; old data was retained.");
         ValidateIdentity(identity,receipt.KeyAlias);
         ValidateState(Path.Combine(Wire.DataRoot,"Private","state.bin"));
-        using var service=new ServiceController(OldService);
+        using var service=new ServiceController(Wire.ServiceName);
         if(service.Status!=ServiceControllerStatus.Running)throw new IOException("Current guardian must be running before legacy cleanup.");
         if(receipt.Product.Length>0&&!Guid.TryParse(receipt.Product,out _))
             throw new IOException("Invalid legacy product identity.");
@@ -535,7 +535,7 @@ internal static class LegacyCleanup
                 string? processPath=process.MainModule?.FileName;
                 if(processPath!=null&&SamePath(processPath,path))
                 {process.Kill(entireProcessTree:true);process.WaitForExit(5000);}
-            }catch(InvalidOperationException){}
+            }catch(InvalidOperationException){}catch(Win32Exception){}
     }
     private static void RemoveOldRegistration()
     {

@@ -59,7 +59,7 @@ internal sealed partial class PortalAgent
         catch (DeviceProofException e) { lock (gate) { proofFailed = true; Detail = e.Message; } log(e.Message); }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or JsonException or InvalidDataException or NotSupportedException)
         {
-            Detail = (policy is null ? "Enrollment server unreachable or its reply unreadable; retrying. " : "Enrollment server unreachable or its reply unreadable; the cached VPN policy stays in force. ") + e.Message;
+            lock (gate) Detail = (policy is null ? "Enrollment server unreachable or its reply unreadable; retrying. " : "Enrollment server unreachable or its reply unreadable; the cached VPN policy stays in force. ") + e.Message;
             log(Detail);
         }
         finally { lock (gate) busy = false; }

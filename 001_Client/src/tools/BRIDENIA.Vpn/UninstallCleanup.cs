@@ -45,6 +45,7 @@ static class UninstallCleanup
                     process.WaitForExit(5000);
                 }
                 catch (InvalidOperationException) { }
+                catch (Win32Exception) { }
             }
         }
         var tap = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "OpenVPN", "bin", "tapctl.exe");
