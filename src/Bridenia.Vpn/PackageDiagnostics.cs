@@ -69,7 +69,7 @@ internal static class PackageDiagnostics
             if (settings.PortalUrl.Length > 0 && (!Uri.TryCreate(settings.PortalUrl, UriKind.Absolute, out var portal) || portal.Scheme != Uri.UriSchemeHttps)) problems.Add("PortalUrl must be an absolute https address.");
             if (settings.PortalUrl.Length > 0 && !Regex.IsMatch(settings.SigningThumbprint, "^[0-9A-Fa-f]{40}$")) problems.Add("A portal package needs the 40-hex thumbprint of its signing certificate (SigningThumbprint).");
             var msi = payload("OpenVPN.msi");
-            if (msi is null) problems.Add("OpenVPN.msi is not embedded. Place the vendor installer in 001_Client/src/Payload and rebuild.");
+            if (msi is null) problems.Add("OpenVPN.msi is not embedded. Place the vendor installer in src/Bridenia.Vpn/Payload and rebuild.");
             else if (Convert.ToHexString(SHA256.HashData(msi)) != settings.VendorSha256) problems.Add("OpenVPN.msi does not match VendorSha256 (uppercase SHA-256 hex) in settings.json.");
         }
         catch (Exception e) when (e is InvalidDataException or System.Text.Json.JsonException) { problems.Add("settings.json: " + e.Message); }
