@@ -179,7 +179,7 @@ internal sealed partial class Guardian : IDisposable
             // Repair ACL drift every five minutes rather than on every tick.
             Native.ProtectDirectory(programRoot, true, settings.AdminSid);
             Native.ProtectService(settings.AdminSid);
-            Processes.Run(Path.Combine(Environment.SystemDirectory, "sc.exe"), ["failure", "BrideniaVpnGuardian", "reset=", "86400", "actions=", "restart/5000/restart/15000/restart/60000"], TimeSpan.FromSeconds(10));
+            Processes.Run(Path.Combine(Environment.SystemDirectory, "sc.exe"), ["failure", Wire.ServiceName, "reset=", "86400", "actions=", "restart/5000/restart/15000/restart/60000"], TimeSpan.FromSeconds(10));
             nextProtection = DateTime.UtcNow.AddMinutes(5);
         }
         var bin = OpenVpnBin();

@@ -2,7 +2,7 @@ using System.ServiceProcess;
 namespace Bridenia.Vpn;
 sealed class GuardianService:ServiceBase{
  Task? worker;readonly CancellationTokenSource shutdown=new();Guardian? guardian;
- public GuardianService(){ServiceName="BrideniaVpnGuardian";CanStop=true;AutoLog=true;}
+ public GuardianService(){ServiceName=Wire.ServiceName;CanStop=true;AutoLog=true;}
  protected override void OnStart(string[]? args){
   RequestAdditionalTime(TimeSpan.FromSeconds(90));
   LegacyMigration.Run();

@@ -226,7 +226,7 @@ static class Native
             throw new Win32Exception();
         }
         var manager = OpenSCManager(null, null, 0x0001);
-        var service = manager == IntPtr.Zero ? IntPtr.Zero : OpenService(manager, "BrideniaVpnGuardian", 0x000c0000);
+        var service = manager == IntPtr.Zero ? IntPtr.Zero : OpenService(manager, Wire.ServiceName, 0x000c0000);
         try
         {
             if (service == IntPtr.Zero || !SetServiceObjectSecurity(service, 0x00000005, descriptor))
@@ -267,7 +267,7 @@ static class Native
                 Descriptor = descriptor
             };
             var pipe = CreateNamedPipe(
-                @"\\.\pipe\BRIDENIA.DomainVpn.v1",
+                @"\\.\pipe\" + Wire.PipeName,
                 duplex | (uint)FileOptions.Asynchronous | (first ? firstInstance : 0),
                 rejectRemoteClients, 8, maxMessageSize, maxMessageSize, 0, ref attributes);
             if (pipe.IsInvalid)

@@ -107,7 +107,7 @@ internal static class Program
 
 public static class Rpc
 {
-    public static Reply Call(Request request, string pipeName = "BRIDENIA.DomainVpn.v1")
+    public static Reply Call(Request request, string pipeName = Wire.PipeName)
     {
         using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
         pipe.Connect(3000);
