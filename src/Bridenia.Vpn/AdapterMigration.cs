@@ -18,7 +18,7 @@ static class AdapterMigration {
 }
 
 static class Certificates {
- public static(string Thumbprint,string IssuerJson,string State)Select(PackageSettings settings,Action<string>? report=null){
+ public static(string Thumbprint,string IssuerPem,string State)Select(PackageSettings settings,Action<string>? report=null){
   using var rootStore=new X509Store(StoreName.Root,StoreLocation.LocalMachine);rootStore.Open(OpenFlags.ReadOnly);
   var policyRoots=settings.PublicRootsPem.Select(p=>X509Certificate2.CreateFromPem(p)).ToArray();
   using var _=new CertificateOwners(policyRoots);
@@ -33,7 +33,7 @@ static class Certificates {
    chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.2"));
    if(!chain.Build(cert)){report?.Invoke("Chain rejected: "+string.Join(", ",chain.ChainStatus.Select(s=>s.Status.ToString())));continue;}
    try{Native.SigningProbe(cert);}catch(CryptographicException caught){report?.Invoke("Signing probe rejected: "+caught.Message);continue;}
-   string roots2=string.Join("\n",roots.Select(c=>c.ExportCertificatePem()));return(cert.Thumbprint,roots2,$"{cert.GetNameInfo(X509NameType.DnsName,false)} · expires {cert.NotAfter:yyyy-MM-dd}");
+   string rootsPem=string.Join("\n",roots.Select(c=>c.ExportCertificatePem()));return(cert.Thumbprint,rootsPem,$"{cert.GetNameInfo(X509NameType.DnsName,false)} · expires {cert.NotAfter:yyyy-MM-dd}");
   }
   throw new InvalidOperationException(settings.RequireDomain?"Waiting for a valid Computer/Machine certificate for this PC, with Client Authentication, an approved CA chain, and a private key readable by SYSTEM. Check AD auto-enrollment and key permissions.":"Waiting for a valid device certificate with Client Authentication, an approved CA chain, and a private key usable by SYSTEM. Deploy the certificate to Local Computer/Personal.");
  }

@@ -368,9 +368,9 @@ internal sealed partial class Guardian : IDisposable
         while (recent.Count > 100) recent.TryDequeue(out _);
         lock (logGate)
         {
-            var full = Path.Combine(privateRoot, "guardian.log");
-            if (File.Exists(full) && new FileInfo(full).Length > 5 * 1024 * 1024) File.Move(full, full + ".previous", true);
-            File.AppendAllText(full, line + Environment.NewLine);
+            var logPath = Path.Combine(privateRoot, "guardian.log");
+            if (File.Exists(logPath) && new FileInfo(logPath).Length > 5 * 1024 * 1024) File.Move(logPath, logPath + ".previous", true);
+            File.AppendAllText(logPath, line + Environment.NewLine);
         }
     }
 

@@ -141,9 +141,9 @@ internal static class LegacyCleanup
         ValidateIdentity(current,alias);ValidateState(Path.Combine(Wire.DataRoot,"Private","state.bin"));
         ValidateState(Path.Combine(OldRoot,"Private","state.bin"));
         Native.RejectReparsePath(OldApp);Native.RejectReparsePath(OldRoot);
-        string oldExe=Path.Combine(OldApp,"BRIDENIA.Vpn.dll");
-        bool package=File.Exists(oldExe)&&LegacyMigration.OwnedPackage(oldExe,settings);
-        if(File.Exists(oldExe)&&!package)throw new IOException("Legacy package is not signed for this portal.");
+        string oldDll=Path.Combine(OldApp,"BRIDENIA.Vpn.dll");
+        bool package=File.Exists(oldDll)&&LegacyMigration.OwnedPackage(oldDll,settings);
+        if(File.Exists(oldDll)&&!package)throw new IOException("Legacy package is not signed for this portal.");
         string product=ProductCode();
         var related=RelatedProducts();
         if(product.Length>0&&MsiQueryProductState(product)>=0&&

@@ -38,8 +38,8 @@ namespace Bridenia.Vpn; internal static class LegacyMigration
             var backupState = Combine(backup, "state.bin");
             if (File.Exists(backupState))
             {
-                var old = MigratedState(ReadNode(backupState));
-                File.WriteAllBytes(backupState, Native.Seal(Encoding.UTF8.GetBytes(old.ToJsonString())));
+                var migrated = MigratedState(ReadNode(backupState));
+                File.WriteAllBytes(backupState, Native.Seal(Encoding.UTF8.GetBytes(migrated.ToJsonString())));
                 Native.ProtectFile(backupState);
             }
             Directory.Move(backup, Combine(Wire.DataRoot, "Private"));
@@ -51,7 +51,7 @@ namespace Bridenia.Vpn; internal static class LegacyMigration
             throw;
         }
         var productFile=Combine(root,"product-code.txt");
-        if(File.Exists(productFile)){var id=File.ReadAllText(productFile).Trim();if(Guid.TryParse(id,out var productId)){var dest=Combine(Wire.DataRoot,"legacy-product-code.txt");File.WriteAllText(dest,id);Native.ProtectFile(dest);}}
+        if(File.Exists(productFile)){var id=File.ReadAllText(productFile).Trim();if(Guid.TryParse(id,out _)){var dest=Combine(Wire.DataRoot,"legacy-product-code.txt");File.WriteAllText(dest,id);Native.ProtectFile(dest);}}
     }
     internal static JsonNode MigratedEnrollment(JsonNode original) { var n=original.DeepClone(); var id=Guid.Parse(n["Id"]!.GetValue<string>()); if(id==Guid.Empty) throw new IOException("Invalid legacy device identity."); if(string.IsNullOrEmpty(n["KeyAlias"]?.GetValue<string>())) n["KeyAlias"]="BRIDENIA-VPN-"+id.ToString("N"); return n; }
     internal static JsonNode MigratedState(JsonNode original) { var n=original.DeepClone(); n["Removing"]=false; return n; }

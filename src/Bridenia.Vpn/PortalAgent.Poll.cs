@@ -45,7 +45,7 @@ internal sealed partial class PortalAgent
             {
                 // The portal deleted this device's record: remove the old identity's keys and certificate as uninstall does
                 // (the saved enrollment still holds it), then enroll again under a new identity.
-                Cleanup(Path.GetDirectoryName(path)!);
+                Cleanup(Path.GetDirectoryName(enrollmentPath)!);
                 identity.Id = Guid.NewGuid(); identity.KeyAlias = ""; identity.EnrollmentKeyAlias = ""; identity.Token = ""; identity.Code = "";
                 identity.Certificate = ""; identity.AdminSalt = ""; identity.AdminHash = ""; identity.EnrollmentBound = false; identity.Bound = false;
                 policy = null; proofFailed = false;
@@ -77,7 +77,7 @@ internal sealed partial class PortalAgent
         var challenge = await Challenge(http, "register");
         using var enrollment = EnrollmentKey(true);
         using var device = Key();
-        var data = new DeviceProofData(identity.Id, "register", "", DeviceProofProtocol.PublicKey(enrollment), HardwareFingerprint.Ids, Request(), "", "", evidence.Domain, evidence.Joined, "");
+        var data = new DeviceProofData(identity.Id, "register", "", DeviceProofProtocol.PublicKey(enrollment), HardwareFingerprint.Ids, SigningRequest(), "", "", evidence.Domain, evidence.Joined, "");
         var proof = new DeviceSignature(challenge.Challenge.Id, DeviceProofProtocol.Sign(device, challenge.Challenge, data), DeviceProofProtocol.Sign(enrollment, challenge.Challenge, data));
         using var response = await http.PostAsJsonAsync("api/device/" + identity.Id + "/register", new { data, proof });
         Refused(response, "The enrollment server refused this PC's registration. Ask the administrator whether this PC may enroll.");

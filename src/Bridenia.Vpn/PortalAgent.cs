@@ -15,7 +15,7 @@ internal sealed partial class PortalAgent
 {
     private readonly PackageSettings settings;
     private readonly Action<string> log;
-    private readonly string path;
+    private readonly string enrollmentPath;
     private readonly string backupPath;
     private readonly string policyPath;
     private readonly Identity identity;
@@ -30,8 +30,8 @@ internal sealed partial class PortalAgent
     {
         updater = new PortalUpdater(settings, privateRoot, log);
         this.settings = settings; this.log = log;
-        path = Path.Combine(privateRoot, "enrollment.bin");
-        backupPath = path + ".bak";
+        enrollmentPath = Path.Combine(privateRoot, "enrollment.bin");
+        backupPath = enrollmentPath + ".bak";
         policyPath = Path.Combine(privateRoot, "portal-policy.bin");
         this.httpFactory = httpFactory ?? (() => new HttpClient { BaseAddress = new Uri(settings.PortalUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(12) });
         (identity, bool recoveredFromBackup) = LoadIdentity();
@@ -92,7 +92,7 @@ internal sealed partial class PortalAgent
     private (Identity Identity, bool RecoveredFromBackup) LoadIdentity()
     {
         Exception? primary = null;
-        try { return (ReadIdentity(path), false); }
+        try { return (ReadIdentity(enrollmentPath), false); }
         catch (FileNotFoundException) { }
         catch (Exception ex) when (ProtectedFileError(ex)) { primary = ex; }
         try { return (ReadIdentity(backupPath), true); }
@@ -130,9 +130,9 @@ internal sealed partial class PortalAgent
     private void Save()
     {
         string encoded = Wire.Encode(identity);
-        if (encoded == lastSavedIdentity && File.Exists(path) && File.Exists(backupPath)) return;
+        if (encoded == lastSavedIdentity && File.Exists(enrollmentPath) && File.Exists(backupPath)) return;
         byte[] encrypted = Native.Seal(Encoding.UTF8.GetBytes(encoded));
-        ReplaceProtectedFile(path, encrypted);
+        ReplaceProtectedFile(enrollmentPath, encrypted);
         try { ReplaceProtectedFile(backupPath, encrypted); lastSavedIdentity = encoded; }
         catch (Exception ex) when (ProtectedFileError(ex)) { log("The VPN enrollment was saved. Its backup could not be refreshed."); }
     }
@@ -185,7 +185,7 @@ internal sealed partial class PortalAgent
         return new RSACng(CngKey.Open(KeyName, provider, CngKeyOpenOptions.MachineKey));
     }
 
-    private string Request()
+    private string SigningRequest()
     {
         using var key = Key();
         var request = new CertificateRequest("CN=" + Environment.MachineName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
