@@ -232,7 +232,7 @@ internal sealed partial class Guardian : IDisposable
                     domainDetail = "Waiting for endpoint connectivity.";
                 }
                 catch (Exception e) when (e is InvalidOperationException or
-                    System.Security.Cryptography.CryptographicException or IOException)
+                    CryptographicException or IOException)
                 {
                     domain.Stop();
                     certificate = "Certificate unavailable"; domainDetail = e.Message;
